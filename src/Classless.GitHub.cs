@@ -87,7 +87,16 @@ namespace Classless {
    for(string p=full;p!=null;p=Path.GetDirectoryName(p))if((File.Exists(p)||Directory.Exists(p))&&(File.GetAttributes(p)&FileAttributes.ReparsePoint)!=0)throw new IOException("Linked folders are not supported: "+p);
    return full;
   }
+  /// <summary>
+  /// A file of the base client itself: the executables and libraries at the top of the folder, and
+  /// everything under Data. User folders such as WTF, Interface and .classless are not.
+  /// </summary>
+  public static bool BaseManaged(string p) {
+   if (p.StartsWith("Data/", StringComparison.Ordinal)) return true;
+   return p.IndexOf('/') < 0 && new[]{".exe",".dll"}.Contains(Path.GetExtension(p).ToLowerInvariant());
+  }
   public static bool Managed(string p) {
+   if (BaseManaged(p)) return true;
    if (p == "Wow.exe" || p == "realmlist.wtf" || p == "Data/enUS/realmlist.wtf" || p=="Data/patch-Y.MPQ" || p=="Data/patch-Z.MPQ" || p=="Data/enUS/patch-enUS-Z.MPQ") return true;
    return (p.StartsWith("Interface/AddOns/ClasslessWildcard/",StringComparison.Ordinal)||p.StartsWith("Interface/AddOns/ClasslessAdmin/",StringComparison.Ordinal))&&new[]{".lua",".toc",".xml",".blp",".tga"}.Contains(Path.GetExtension(p).ToLowerInvariant());
   }
