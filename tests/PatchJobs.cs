@@ -70,7 +70,7 @@ namespace Classless.Tests {
    var feed = new TestFeed("v1.2", File("Data/patch-Y.MPQ", Bytes(50, 1)), File("Wow.exe", Bytes(100, 2)));
    PatchCore core = feed.Core(root);
    Manifest m = core.ReadManifest();
-   string crashed = root + "-crashed";
+   string crashed = At("crashed");
    // The copy taken inside the hook is the folder as a power cut after the first file leaves it.
    core.CommitHook = applied => { CopyTree(root, crashed); throw new IOException("Interrupted."); };
    Assert.Throws<IOException>(() => core.Install(m, core.Check(m)));
@@ -79,14 +79,12 @@ namespace Classless.Tests {
    Assert.Equal("v1.1", System.IO.File.ReadAllText(At(".classless/installed-version.txt")));
    Assert.False(System.IO.File.Exists(At(".classless/transaction.json")));
 
-   try {
-    Assert.True(System.IO.File.Exists(Path.Combine(crashed, "Data/patch-Y.MPQ")));
-    feed.Core(crashed).Recover();
-    Assert.False(System.IO.File.Exists(Path.Combine(crashed, "Data/patch-Y.MPQ")));
-    Assert.Equal(oldWow, System.IO.File.ReadAllBytes(Path.Combine(crashed, "Wow.exe")));
-    Assert.Equal("v1.1", System.IO.File.ReadAllText(Path.Combine(crashed, ".classless/installed-version.txt")));
-    Assert.False(System.IO.File.Exists(Path.Combine(crashed, ".classless/transaction.json")));
-   } finally { Directory.Delete(crashed, true); }
+   Assert.True(System.IO.File.Exists(Path.Combine(crashed, "Data/patch-Y.MPQ")));
+   feed.Core(crashed).Recover();
+   Assert.False(System.IO.File.Exists(Path.Combine(crashed, "Data/patch-Y.MPQ")));
+   Assert.Equal(oldWow, System.IO.File.ReadAllBytes(Path.Combine(crashed, "Wow.exe")));
+   Assert.Equal("v1.1", System.IO.File.ReadAllText(Path.Combine(crashed, ".classless/installed-version.txt")));
+   Assert.False(System.IO.File.Exists(Path.Combine(crashed, ".classless/transaction.json")));
   }
 
   static void CopyTree(string from, string to) {
