@@ -19,8 +19,8 @@ namespace Classless.Tests {
   public void Dispose() { Directory.Delete(root, true); }
 
   string At(string relative) { return Path.Combine(root, relative); }
-  void Write(string relative, byte[] bytes) { Directory.CreateDirectory(Path.GetDirectoryName(At(relative))); System.IO.File.WriteAllBytes(At(relative), bytes); }
-  byte[] Read(string relative) { return System.IO.File.ReadAllBytes(At(relative)); }
+  void Write(string relative, byte[] bytes) { Directory.CreateDirectory(Path.GetDirectoryName(At(relative))); File.WriteAllBytes(At(relative), bytes); }
+  byte[] Read(string relative) { return File.ReadAllBytes(At(relative)); }
   static byte[] Bytes(int length, int seed) { var b = new byte[length]; new Random(seed).NextBytes(b); return b; }
 
   [Fact]
@@ -28,7 +28,7 @@ namespace Classless.Tests {
    byte[] patch = Bytes(PatchCore.ChunkSize + 10, 1), livePatch = (byte[])patch.Clone(), wow = Bytes(100, 2);
    livePatch[PatchCore.ChunkSize + 3] ^= 0xFF;
    Write("Wow.exe", Bytes(100, 3)); Write("Data/patch-Z.MPQ", livePatch);
-   var feed = new TestFeed("v1.2", File("Wow.exe", wow), File("Data/patch-Z.MPQ", patch));
+   var feed = new TestFeed("v1.2", FeedFile("Wow.exe", wow), FeedFile("Data/patch-Z.MPQ", patch));
    PatchCore core = feed.Core(root);
    core.Recover();
    Manifest m = core.ReadManifest();
@@ -37,7 +37,7 @@ namespace Classless.Tests {
    core.Install(m, changes);
    Assert.Equal(wow, Read("Wow.exe"));
    Assert.Equal(patch, Read("Data/patch-Z.MPQ"));
-   Assert.Equal("v1.2", System.IO.File.ReadAllText(At(".classless/installed-version.txt")));
+   Assert.Equal("v1.2", File.ReadAllText(At(".classless/installed-version.txt")));
    Assert.Empty(core.Check(m));
    Assert.Equal(110, core.Downloaded);
    Assert.DoesNotContain("chunks/" + m.files[1].chunks[0].hash, feed.Fetched);
@@ -47,7 +47,7 @@ namespace Classless.Tests {
   public void CancelLeavesLiveFilesAndResumeReusesCachedChunks() {
    byte[] oldWow = Bytes(100, 3);
    Write("Wow.exe", oldWow);
-   var feed = new TestFeed("v1.2", File("Wow.exe", Bytes(100, 2)), File("Data/patch-Z.MPQ", Bytes(PatchCore.ChunkSize + 10, 1)));
+   var feed = new TestFeed("v1.2", FeedFile("Wow.exe", Bytes(100, 2)), FeedFile("Data/patch-Z.MPQ", Bytes(PatchCore.ChunkSize + 10, 1)));
    PatchCore core = feed.Core(root);
    Manifest m = core.ReadManifest();
    var changes = core.Check(m);
@@ -55,7 +55,7 @@ namespace Classless.Tests {
    core.Cancel = cancel.Token; core.Progress = (text, percent) => cancel.Cancel();
    Assert.Throws<OperationCanceledException>(() => core.Install(m, changes));
    Assert.Equal(oldWow, Read("Wow.exe"));
-   Assert.False(System.IO.File.Exists(At("Data/patch-Z.MPQ")));
+   Assert.False(File.Exists(At("Data/patch-Z.MPQ")));
 
    core.Cancel = CancellationToken.None; core.Progress = delegate { };
    core.Install(m, core.Check(m));
@@ -67,7 +67,7 @@ namespace Classless.Tests {
   public void InterruptedCommitIsRolledBackAndALeftoverTransactionIsRecovered() {
    byte[] oldWow = Bytes(100, 3);
    Write("Wow.exe", oldWow); Write(".classless/installed-version.txt", System.Text.Encoding.UTF8.GetBytes("v1.1"));
-   var feed = new TestFeed("v1.2", File("Data/patch-Y.MPQ", Bytes(50, 1)), File("Wow.exe", Bytes(100, 2)));
+   var feed = new TestFeed("v1.2", FeedFile("Data/patch-Y.MPQ", Bytes(50, 1)), FeedFile("Wow.exe", Bytes(100, 2)));
    PatchCore core = feed.Core(root);
    Manifest m = core.ReadManifest();
    string crashed = At("crashed");
@@ -75,23 +75,23 @@ namespace Classless.Tests {
    core.CommitHook = applied => { CopyTree(root, crashed); throw new IOException("Interrupted."); };
    Assert.Throws<IOException>(() => core.Install(m, core.Check(m)));
    Assert.Equal(oldWow, Read("Wow.exe"));
-   Assert.False(System.IO.File.Exists(At("Data/patch-Y.MPQ")));
-   Assert.Equal("v1.1", System.IO.File.ReadAllText(At(".classless/installed-version.txt")));
-   Assert.False(System.IO.File.Exists(At(".classless/transaction.json")));
+   Assert.False(File.Exists(At("Data/patch-Y.MPQ")));
+   Assert.Equal("v1.1", File.ReadAllText(At(".classless/installed-version.txt")));
+   Assert.False(File.Exists(At(".classless/transaction.json")));
 
-   Assert.True(System.IO.File.Exists(Path.Combine(crashed, "Data/patch-Y.MPQ")));
+   Assert.True(File.Exists(At("crashed/Data/patch-Y.MPQ")));
    feed.Core(crashed).Recover();
-   Assert.False(System.IO.File.Exists(Path.Combine(crashed, "Data/patch-Y.MPQ")));
-   Assert.Equal(oldWow, System.IO.File.ReadAllBytes(Path.Combine(crashed, "Wow.exe")));
-   Assert.Equal("v1.1", System.IO.File.ReadAllText(Path.Combine(crashed, ".classless/installed-version.txt")));
-   Assert.False(System.IO.File.Exists(Path.Combine(crashed, ".classless/transaction.json")));
+   Assert.False(File.Exists(At("crashed/Data/patch-Y.MPQ")));
+   Assert.Equal(oldWow, File.ReadAllBytes(At("crashed/Wow.exe")));
+   Assert.Equal("v1.1", File.ReadAllText(At("crashed/.classless/installed-version.txt")));
+   Assert.False(File.Exists(At("crashed/.classless/transaction.json")));
   }
 
   static void CopyTree(string from, string to) {
    foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories)) {
     string target = to + file.Substring(from.Length);
     Directory.CreateDirectory(Path.GetDirectoryName(target));
-    System.IO.File.Copy(file, target);
+    File.Copy(file, target);
    }
   }
 
@@ -101,22 +101,22 @@ namespace Classless.Tests {
    // A damaged executable left by an interrupted install is replaced, and its backup removed.
    Write("fresh/Wow.exe", Bytes(10, 3));
    byte[] wow = Bytes(100, 2), common = Bytes(PatchCore.ChunkSize + 10, 1);
-   var feed = new TestFeed("v1.0", File("Wow.exe", wow), File("Data/common.MPQ", common));
+   var feed = new TestFeed("v1.0", FeedFile("Wow.exe", wow), FeedFile("Data/common.MPQ", common));
    long downloaded = FullClient.InstallCore(feed.Core(fresh), CancellationToken.None, (text, percent) => { }, () => { });
    Assert.Equal(wow.Length + common.Length, downloaded);
    Assert.Equal(wow, Read("fresh/Wow.exe"));
    Assert.Equal(common, Read("fresh/Data/common.MPQ"));
-   Assert.Equal("v1.0", System.IO.File.ReadAllText(At("fresh/.classless/base-ready.txt")));
+   Assert.Equal("v1.0", File.ReadAllText(At("fresh/.classless/base-ready.txt")));
    Assert.Empty(Directory.GetFiles(At("fresh/.classless/cache")));
-   Assert.False(System.IO.File.Exists(At("fresh/.classless/backup/Wow.exe")));
+   Assert.False(File.Exists(At("fresh/.classless/backup/Wow.exe")));
   }
 
   [Fact]
   public void FreshInstallRefusesAFeedThatListsAnAddonFile() {
-   var feed = new TestFeed("v1.0", File("Wow.exe", Bytes(100, 2)), File("Interface/AddOns/ClasslessWildcard/Wildcard.lua", Bytes(10, 1)));
+   var feed = new TestFeed("v1.0", FeedFile("Wow.exe", Bytes(100, 2)), FeedFile("Interface/AddOns/ClasslessWildcard/Wildcard.lua", Bytes(10, 1)));
    var ex = Assert.Throws<InvalidDataException>(() => FullClient.InstallCore(feed.Core(root), CancellationToken.None, (text, percent) => { }, () => { }));
    Assert.Equal("Unexpected full-client file.", ex.Message);
-   Assert.False(System.IO.File.Exists(At("Wow.exe")));
+   Assert.False(File.Exists(At("Wow.exe")));
   }
 
   [Fact]
@@ -141,25 +141,25 @@ namespace Classless.Tests {
 
   [Fact]
   public void ReleasesThatAreUnsignedOlderUnsafeOrDamagedAreRefused() {
-   var feed = new TestFeed("v1.4", File("Wow.exe", Bytes(100, 2)), File("Data/patch-Z.MPQ", Bytes(10, 1)));
+   var feed = new TestFeed("v1.4", FeedFile("Wow.exe", Bytes(100, 2)), FeedFile("Data/patch-Z.MPQ", Bytes(10, 1)));
    string otherKey = new RSACryptoServiceProvider(1024).ToXmlString(false);
    Assert.Contains("signature verification failed", Assert.Throws<InvalidDataException>(() => feed.Core(root, otherKey).ReadManifest()).Message);
    Assert.Contains("Updates require HTTPS", Assert.Throws<InvalidDataException>(() => new PatchCore(root, "http://feed.invalid/", Key.ToXmlString(false)).ReadManifest()).Message);
 
    Write(".classless/installed-version.txt", System.Text.Encoding.UTF8.GetBytes("v1.5"));
    Assert.Contains("Downgrade blocked", Assert.Throws<InvalidDataException>(() => feed.Core(root).ReadManifest()).Message);
-   System.IO.File.Delete(At(".classless/installed-version.txt"));
+   File.Delete(At(".classless/installed-version.txt"));
 
-   var unmanaged = new TestFeed("v1.4", File("Wow.exe", Bytes(100, 2)), File("WTF/Config.wtf", Bytes(10, 1)));
+   var unmanaged = new TestFeed("v1.4", FeedFile("Wow.exe", Bytes(100, 2)), FeedFile("WTF/Config.wtf", Bytes(10, 1)));
    Assert.Contains("Unapproved", Assert.Throws<InvalidDataException>(() => unmanaged.Core(root).ReadManifest()).Message);
-   var unsafePath = new TestFeed("v1.4", File("Wow.exe", Bytes(100, 2)), File("Data/../../Wow.exe", Bytes(10, 1)));
+   var unsafePath = new TestFeed("v1.4", FeedFile("Wow.exe", Bytes(100, 2)), FeedFile("Data/../../Wow.exe", Bytes(10, 1)));
    Assert.Contains("Unsafe update path", Assert.Throws<InvalidDataException>(() => unsafePath.Core(root).ReadManifest()).Message);
 
    PatchCore core = feed.Core(root);
    Manifest m = core.ReadManifest();
    feed.Chunks[m.files[1].chunks[0].hash] = Bytes(10, 9);
    Assert.Contains("Download verification failed", Assert.Throws<InvalidDataException>(() => core.Install(m, core.Check(m))).Message);
-   Assert.False(System.IO.File.Exists(At("Data/patch-Z.MPQ")));
+   Assert.False(File.Exists(At("Data/patch-Z.MPQ")));
   }
 
   [Fact]

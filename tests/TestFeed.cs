@@ -24,7 +24,7 @@ namespace Classless.Tests {
    envelope = Encoding.UTF8.GetBytes(PatchCore.Json().Serialize(new Envelope { payload = Convert.ToBase64String(payload), signature = signature }));
   }
 
-  public static KeyValuePair<string, byte[]> File(string path, byte[] bytes) { return new KeyValuePair<string, byte[]>(path, bytes); }
+  public static KeyValuePair<string, byte[]> FeedFile(string path, byte[] bytes) { return new KeyValuePair<string, byte[]>(path, bytes); }
 
   Chunk[] Split(byte[] bytes) {
    var chunks = new List<Chunk>();
