@@ -177,6 +177,11 @@ namespace Classless {
                 cancel.ThrowIfCancellationRequested();
                 // Prefers the parked copy when both exist, and the active path when neither does.
                 string Candidate(int n) { return File.Exists(Parked(n)) ? Parked(n) : Active(n); }
+                bool Passes(string p) { return new FileInfo(p).Length == Sizes[i] && HashFile(p) == Hashes[i]; }
+                // A second copy is moved aside, so one place remains: the parked one, unless only
+                // the active one passes.
+                if (File.Exists(Active(i)) && File.Exists(Parked(i)))
+                    File.Move(!Passes(Parked(i)) && Passes(Active(i)) ? Parked(i) : Active(i), safe(".classless/hd-download/" + Names[i] + ".before-" + DateTime.UtcNow.Ticks));
                 string finalPath = Candidate(i);
                 if (File.Exists(finalPath) && new FileInfo(finalPath).Length == Sizes[i] && HashFile(finalPath) == Hashes[i]) continue;
                 string partial = safe(".classless/hd-download/" + Names[i] + ".part");

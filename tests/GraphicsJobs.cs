@@ -78,11 +78,13 @@ namespace Classless.Tests {
   }
 
   [Fact]
-  public void MissingOrDamagedArchivesAreRefusedBeforeAnythingMoves() {
+  public void DamagedArchivesAreRefusedAndRepairSetsADuplicateAside() {
    Assert.Contains("not installed", Assert.Throws<IOException>(() => graphics.Set("HD")).Message);
    Archive(".classless/hd-download", 0, Sizes[0] + 1, false);
    File.Move(At(".classless/hd-download/patch-B.mpq"), At(".classless/hd-download/patch-B.mpq.part"));
+   Archive("Data", 0, 10); Archive(".classless/hd-disabled", 0, 10);
    Assert.Contains("Invalid partial HD download", Assert.Throws<IOException>(() => graphics.Repair(null, CancellationToken.None)).Message);
+   Assert.NotEqual(File.Exists(At("Data/patch-B.mpq")), File.Exists(At(".classless/hd-disabled/patch-B.mpq")));
 
    Archive(".classless/hd-disabled", 0); Archive(".classless/hd-disabled", 1, 0, false); Archive(".classless/hd-disabled", 2);
    Assert.Contains("Invalid HD archive: patch-D.mpq", Assert.Throws<IOException>(() => graphics.Set("HD")).Message);
