@@ -37,7 +37,7 @@ namespace Classless {
         public string Mode()
         {
             int active = 0, parked = 0;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Names.Length; i++)
             {
                 if (File.Exists(Active(i)))
                 {
@@ -50,8 +50,8 @@ namespace Classless {
                     parked++;
                 }
             }
-            if (active == 3 && parked == 0) return "HD";
-            if (active == 0 && parked == 3) return "CLASSIC";
+            if (active == Names.Length && parked == 0) return "HD";
+            if (active == 0 && parked == Names.Length) return "CLASSIC";
             if (active == 0 && parked == 0) return "MISSING";
             return "INCOMPLETE";
         }
@@ -88,7 +88,7 @@ namespace Classless {
                 WriteState();
                 return;
             }
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Names.Length; i++)
             {
                 bool active = File.Exists(Active(i)), parked = File.Exists(Parked(i));
                 // Equal flags mean the archive is either in both places or in neither.
@@ -103,7 +103,7 @@ namespace Classless {
             // The intent is flushed to disk before the moves so that Recover can repeat this
             // switch after a crash.
             using (FileStream intent = new FileStream(pending, FileMode.Create, FileAccess.Write, FileShare.None)) { byte[] b = Encoding.ASCII.GetBytes(mode); intent.Write(b, 0, b.Length); intent.Flush(true); }
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Names.Length; i++)
             {
                 noGame();
                 string from = mode == "HD" ? Parked(i) : Active(i);
@@ -145,7 +145,7 @@ namespace Classless {
         {
             noGame();
             if (Mode() == "MISSING") return;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Names.Length; i++)
             {
                 string path = File.Exists(Active(i)) ? Active(i) : Parked(i);
                 if (!File.Exists(path) || new FileInfo(path).Length != Sizes[i]) throw new IOException("HD archive missing or damaged: " + Names[i] + ". Use Repair / install HD.");
@@ -172,7 +172,7 @@ namespace Classless {
         {
             noGame();
             Directory.CreateDirectory(safe(".classless/hd-download"));
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < Names.Length; i++)
             {
                 cancel.ThrowIfCancellationRequested();
                 // Prefers the parked copy when both exist, and the active path when neither does.
