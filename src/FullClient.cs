@@ -1,10 +1,10 @@
 namespace Classless {
-    using System;                                 // Action
-    using System.Collections.Generic;              // List<>
-    using System.IO;                               // DriveInfo
-    using System.Linq;                             // Sum/Max
-    using System.Text;                             // Encoding
-    using System.Threading;                        // CancellationToken
+    using System;
+    using System.Collections.Generic;
+    using System.IO;
+    using System.Linq;
+    using System.Text;
+    using System.Threading;
 
     public static class FullClient {
         public const string Feed = "https://client.example/client/";
