@@ -183,7 +183,7 @@ namespace Classless {
                 if (File.Exists(Active(i)) && File.Exists(Parked(i)))
                     File.Move(!Passes(Parked(i)) && Passes(Active(i)) ? Parked(i) : Active(i), safe(".classless/hd-download/" + Names[i] + ".before-" + DateTime.UtcNow.Ticks));
                 string finalPath = Candidate(i);
-                if (File.Exists(finalPath) && new FileInfo(finalPath).Length == Sizes[i] && HashFile(finalPath) == Hashes[i]) continue;
+                if (File.Exists(finalPath) && Passes(finalPath)) continue;
                 string partial = safe(".classless/hd-download/" + Names[i] + ".part");
                 long existing = File.Exists(partial) ? new FileInfo(partial).Length : 0;
                 if (existing > Sizes[i]) throw new IOException("Invalid partial HD download. Remove " + partial + " and retry.");
